@@ -81,7 +81,7 @@ namespace Tests
             for (int i = 0; i < count; i++) PlayerLoop.Frame(seconds);
         }
 
-        /// <summary>Sets one key of the settings file, as a player editing it would, and waits a poll.</summary>
+        /// <summary>Sets one key of the settings file, as a player editing it would, and waits one poll.</summary>
         public void Edit(string section, string key, string value)
         {
             string current = "";
@@ -93,7 +93,7 @@ namespace Tests
             }
             File.WriteAllLines(ConfigFile, lines);
             File.SetLastWriteTimeUtc(ConfigFile, DateTime.UtcNow.AddSeconds(1));
-            Frames(2);
+            Frames(1);
         }
 
         public void Dispose()
