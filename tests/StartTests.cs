@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Reflection;
 using HarmonyLib;
 using Xunit;
 
@@ -9,13 +11,17 @@ namespace Tests
         [Fact]
         public void D1_RefusesOtherBuilds_StartsBehindTheCheck()
         {
-            using (World refused = new World(behindBuildCheck: false))
-            {
-                Assert.Contains("Gunner Director disabled: System.InvalidOperationException: Unsupported game build", refused.Log);
-                Assert.False(File.Exists(refused.ConfigFile));
-                Assert.False(Harmony.HasAnyPatches(ScavlandGunnerDirector.Plugin.Id + ".lifecycle"));
-                Assert.Null(refused.Director.GetComponent<ScavlandGangLand.Plugin>());
-            }
+            // The example, the README's start: on the stand-in build the plugin refuses and patches nothing.
+            BuildCheck.Patch(false);
+            TextWriter console = Console.Out;
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+            try { Assembly.Load("Example").EntryPoint.Invoke(null, new object[] { new string[0] }); }
+            finally { Console.SetOut(console); }
+            Assert.Contains("Gunner Director disabled: System.InvalidOperationException: Unsupported game build", output.ToString());
+            Assert.False(Directory.Exists("BepInEx"));
+            Assert.False(Harmony.HasAnyPatches(ScavlandGunnerDirector.Plugin.Id + ".lifecycle"));
+            Assert.False(Harmony.HasAnyPatches("com.brivolor.gangland"));
             using (World world = new World(World.War))
             {
                 world.Frames(2);

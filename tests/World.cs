@@ -37,9 +37,9 @@ namespace Tests
         private readonly StringWriter log = new StringWriter();
         private readonly TextWriter console = Console.Out;
 
-        public World(string settings = null, bool behindBuildCheck = true)
+        public World(string settings = null)
         {
-            BuildCheck.Patch(behindBuildCheck);
+            BuildCheck.Patch(true);
             Console.SetOut(log);
             Paths.ManagedPath = AppContext.BaseDirectory;
             Paths.ConfigPath = Folder;

@@ -61,7 +61,7 @@ namespace UnityEngine
             => Live.OfType<T>().ToArray();
     }
 
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     public sealed class GameObject : Object
     {
@@ -182,7 +182,6 @@ namespace UnityEngine
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
         public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
         public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-        public override string ToString() => "(" + x + ", " + y + ")";
     }
 
     public struct Vector3
@@ -202,7 +201,6 @@ namespace UnityEngine
     {
         internal bool completed;
         internal T result;
-        public bool IsCompleted => completed;
         public T GetResult() => completed ? result : throw new InvalidOperationException("Awaitable not completed.");
     }
 
