@@ -103,7 +103,6 @@ namespace Tests
             GameManager.IsLoadingGame = GameManager.IsGamePaused = false;
             InventoryController.playerInventory = null;
             ScavlandGangLand.RuntimeWindow.selected = false;
-            ScavlandGangLand.Plugin.MarkedRun = false;
             Console.SetOut(console);
             Directory.Delete(Folder, true);
         }

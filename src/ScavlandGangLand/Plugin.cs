@@ -49,11 +49,11 @@ namespace ScavlandGangLand {
         internal static Plugin Live;
         internal static readonly RunSelection Selection = new RunSelection();
         // Set when the current run's opening save wrote its marker, or a loaded run's marker holds.
-        internal static bool MarkedRun;
+        internal bool MarkedRun;
         internal ManualLogSource Logger { get; private set; }
         internal RunStore Store { get; private set; }
         Harmony harmony;
-        internal static bool Active => Live != null && (Selection.FreshScene || MarkedRun);
+        internal static bool Active => Live != null && (Selection.FreshScene || Live.MarkedRun);
         internal void Initialize(ManualLogSource logger) {
             Logger = logger;
             Store = new RunStore(System.IO.Path.Combine(Paths.ConfigPath, "GangLand"));
@@ -83,7 +83,7 @@ namespace ScavlandGangLand {
     [HarmonyPatch]
     static class RunPatches {
         [HarmonyPatch(typeof(GameManager), nameof(GameManager.LoadNewGame)), HarmonyPrefix]
-        static void NewGame() { Plugin.MarkedRun = false; Plugin.Selection.Arm(selected); }
+        static void NewGame() { Plugin.Live.MarkedRun = false; Plugin.Selection.Arm(selected); }
         [HarmonyPatch(typeof(GameManager), nameof(GameManager.EnterGameplayScene)), HarmonyPostfix]
         static void EnterScene() => Plugin.Selection.EnterScene();
         // The opening save consumes the selection; a fresh run writes its marker.
@@ -91,13 +91,13 @@ namespace ScavlandGangLand {
         static void OpeningSave(SaveContext context) {
             if (context == null || !context.NewGame || !Plugin.Selection.ConsumeFreshRun()) return;
             Plugin.Live.Store.AddNewRun(context.RunId);
-            Plugin.MarkedRun = true;
+            Plugin.Live.MarkedRun = true;
             Plugin.Live.Logger.LogInfo("GangLand run marker written for " + context.RunId + ".");
         }
         [HarmonyPatch(typeof(GameManager), nameof(GameManager.LoadGame)), HarmonyPrefix]
         static void LoadRun(SaveData save) {
             Plugin.Selection.Arm(false);
-            Plugin.MarkedRun = Plugin.Live.Store.Contains(save.RunId);
+            Plugin.Live.MarkedRun = Plugin.Live.Store.Contains(save.RunId);
         }
         [HarmonyPatch(typeof(Health), nameof(Health.TakeDamage)), HarmonyPrefix]
         static void Damage(Health __instance, ref float damage) {
