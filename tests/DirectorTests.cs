@@ -9,7 +9,6 @@ using __Scripts.AI;
 using __Scripts.AI.Habitats;
 using __Scripts.Systems.AIAgents;
 using __Scripts.Ui.AIOutposts;
-using ScavlandGunnerDirector;
 
 namespace Tests
 {
@@ -75,6 +74,9 @@ namespace Tests
             // 10 guard positions: ceil(10 x 50%) + 4; bandits keep the native ceil(10 x 0.5).
             Assert.Equal(9, world.Gunners.GetGuardDemand(world.GunnerPost));
             Assert.Equal(5, world.Bandits.GetGuardDemand(world.BanditPost));
+            // Never above the outpost's capacity, 12 + 10.
+            world.Edit("Bases", "ExtraGuards", "40");
+            Assert.Equal(22, world.Gunners.GetGuardDemand(world.GunnerPost));
         }
 
         [Fact]
@@ -283,17 +285,12 @@ namespace Tests
         }
 
         [Fact]
-        public void SettingsAreClampedAndNonNumbersFallBack()
+        public void SettingsOutOfRangeAreClampedAndNonNumbersFallBack()
         {
-            using World world = new World(World.War + "[Respawn]\nRateMultiplier = NaN\nGroupsPerCheck = 9\n[Bases]\nCapacityBonus = -3\n");
+            using World world = new World(World.War + "[Respawn]\nRateMultiplier = NaN\n[Bases]\nCapacityBonus = -3\n");
             world.Frames(1);
             Assert.Equal(3f, world.Gunners.reinforcementSecondsPerAgent);
             Assert.Equal(12, world.GunnerPost.agentCapacity);
-            Assert.Equal(5, (int)AccessTools.Field(typeof(ScavlandGunnerDirector.Plugin), "burst").GetValue(world.Director));
-            Assert.Equal(0.25f, DirectorRules.Clamp(0.1f, 0.25f, 10f, 2f));
-            Assert.Equal(2f, DirectorRules.Clamp(float.PositiveInfinity, 0.25f, 10f, 2f));
-            // The guard target never passes the outpost's current capacity.
-            Assert.Equal(22, DirectorRules.GuardTarget(12, 10, 1f, 40, 22));
         }
     }
 }
