@@ -87,6 +87,18 @@ namespace Tests
         }
 
         [Fact]
+        public void G2_FailureAfterTheStarterIsGivenAddsNoNativeGearOnTop()
+        {
+            using World world = new World();
+            // The primary gun lacks the mount of its last part, so fitting fails once the gear is given.
+            TrueSingleton<DatabaseManager>.Instance.ItemDatabase.GetByGuid(StarterLoadout.Primary).itemPrefab.GetComponent<__Scripts.Guns.Gun>().mounts = new[] { "muzzle" };
+            NewGame(world, true);
+            Assert.Equal(StarterLoadout.Secondary, Equipped(EquipmentSlotType.SideArm).itemSO.guid);
+            foreach (StarterSupply supply in StarterSupplies.Requested) Assert.Equal(supply.Count, Count(supply.Id));
+            Assert.Contains("GangLand starter equipment failed; keeping the starter gear already given", world.Log);
+        }
+
+        [Fact]
         public void G3_StartingMoney30000InAFreshGangLandRun_10000Otherwise()
         {
             using World world = new World();

@@ -180,6 +180,7 @@ internal static class StarterLoadout
         PlayerStarterItems primary = null;
         PlayerStarterItems secondary = null;
         var temporarySupplies = new List<PlayerStarterItems>();
+        bool given = false;
         try
         {
             // Every asset is resolved before any entry is created or the inventory is touched, so
@@ -217,6 +218,7 @@ internal static class StarterLoadout
                 supplyEntry.itemEquiped = false; supplyEntry.slotType = EquipmentSlotType.None;
                 supplyEntry.itemDurability = 100; return supplyEntry; });
             inventory.PlayerStarterGear(native2.ToArray());
+            given = true;
             var gunOne = Equipped(inventory, EquipmentSlotType.MainGun, StarterLoadout.Primary);
             var gunTwo = Equipped(inventory, EquipmentSlotType.SideArm, StarterLoadout.Secondary);
             Fit(gunOne, primaryParts); Fit(gunTwo, secondaryParts);
@@ -231,9 +233,10 @@ internal static class StarterLoadout
         }
         catch (Exception e)
         {
-            Plugin.Live.Logger.LogError("GangLand starter equipment failed; restoring native NEW-RUN starter gear: " + e);
-            // On any failure the untouched native array is passed to the game instead.
-            inventory.PlayerStarterGear(native);
+            Plugin.Live.Logger.LogError("GangLand starter equipment failed; " + (given ? "keeping the starter gear already given: " : "restoring native NEW-RUN starter gear: ") + e);
+            // A failure before the starter gear is given passes the untouched native array to the
+            // game instead; after it, native gear would land on top of the starter gear.
+            if (!given) inventory.PlayerStarterGear(native);
         }
         finally { if (primary != null) UnityEngine.Object.Destroy(primary); if (secondary != null) UnityEngine.Object.Destroy(secondary); foreach (var supply in temporarySupplies) UnityEngine.Object.Destroy(supply); }
     }

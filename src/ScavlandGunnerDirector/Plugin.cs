@@ -975,6 +975,7 @@ namespace ScavlandGunnerDirector
                     Vector2 offset = new Vector2(x, y);
                     Transform parent = new GameObject("Gunner extra formation point").transform;
                     parent.position = __instance.transform.TransformPoint(offset);
+                    parent.SetParent(__instance.transform);
                     ____formationPoints.Add(new AIHumanSquadFormation.FormationPoint(parent, offset));
                     Live.formationCount += 1;
                     // The new point is vacant, so the native method that runs next can assign it.

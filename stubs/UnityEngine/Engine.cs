@@ -1,7 +1,8 @@
 // Stand-in for the Unity engine (UnityEngine.dll), which can't be had here: only the types and
 // members that the plugin and the stand-in game call, plus the least player loop a host needs.
 // AddComponent runs Awake, PlayerLoop.Frame runs Start, Update, OnGUI and coroutines, Destroy runs
-// OnDestroy, and a destroyed object compares equal to null. Nothing is rendered.
+// OnDestroy and takes a GameObject's children with it, and a destroyed object compares equal to
+// null. Nothing is rendered.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -27,7 +28,10 @@ namespace UnityEngine
         {
             if (obj == null) return;
             if (obj is GameObject go)
+            {
+                foreach (Transform child in Live.OfType<Transform>().Where(t => t.parent == go.transform).ToArray()) Destroy(child.gameObject);
                 foreach (Component part in go.components.ToArray()) Destroy(part);
+            }
             else if (obj is Component component)
             {
                 component.gameObject.components.Remove(component);
@@ -99,6 +103,8 @@ namespace UnityEngine
     public class Transform : Component
     {
         public Vector3 position;
+        internal Transform parent;
+        public void SetParent(Transform parent) => this.parent = parent;
         public Vector3 TransformPoint(Vector3 point) => position + point;
     }
 
