@@ -90,7 +90,7 @@ namespace Tests
         public void G2_FailureAfterTheStarterIsGivenAddsNoNativeGearOnTop()
         {
             using World world = new World();
-            // The primary gun lacks the mount of its last part, so fitting fails once the gear is given.
+            // The primary gun keeps only its muzzle mount, so fitting fails once the gear is given.
             TrueSingleton<DatabaseManager>.Instance.ItemDatabase.GetByGuid(StarterLoadout.Primary).itemPrefab.GetComponent<__Scripts.Guns.Gun>().mounts = new[] { "muzzle" };
             NewGame(world, true);
             Assert.Equal(StarterLoadout.Secondary, Equipped(EquipmentSlotType.SideArm).itemSO.guid);
