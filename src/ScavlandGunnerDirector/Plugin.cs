@@ -339,20 +339,20 @@ namespace ScavlandGunnerDirector
         {
             List<string> rows = new List<string>();
             Type genericBase = typeof(AIHumanFactionManagerSystem<>);
-            foreach (GameSystem game in UnityEngine.Object.FindObjectsByType<GameSystem>(FindObjectsSortMode.None))
+            foreach (GameSystem system in UnityEngine.Object.FindObjectsByType<GameSystem>(FindObjectsSortMode.None))
             {
-                Type gameType = game.GetType();
+                Type systemType = system.GetType();
                 // Only systems whose direct base is AIHumanFactionManagerSystem<> are listed.
-                Type humanManager = gameType.BaseType;
+                Type humanManager = systemType.BaseType;
                 if (humanManager == null || !humanManager.IsGenericType ||
                     humanManager.GetGenericTypeDefinition() != genericBase) continue;
                 // instance=true means the type's static Instance is this very object. agents is -1
                 // when Agents is not an ICollection.
-                FieldInfo instanceField = gameType.GetField("Instance",
+                FieldInfo instanceField = systemType.GetField("Instance",
                     BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy);
-                ICollection agents = gameType.GetField("Agents").GetValue(game) as ICollection;
-                rows.Add(gameType.Name + ":instance=" + (instanceField != null &&
-                    ReferenceEquals(instanceField.GetValue(null), game)) +
+                ICollection agents = systemType.GetField("Agents").GetValue(system) as ICollection;
+                rows.Add(systemType.Name + ":instance=" + (instanceField != null &&
+                    ReferenceEquals(instanceField.GetValue(null), system)) +
                     ",agents=" + (agents == null ? -1 : agents.Count));
             }
             Logger.LogInfo("Faction census: " + string.Join("; ", rows.ToArray()));
@@ -407,17 +407,17 @@ namespace ScavlandGunnerDirector
         private void ApplyOutpost(AIOutpost post)
         {
             if (post == null) return;
-            int original;
+            int native;
             // The native capacity is captured once, and later calls always start from it, so the
             // bonus is added once however often this runs. Outposts never Gunner-owned in War mode
             // are left untouched.
-            if (!capacities.TryGetValue(post, out original))
+            if (!capacities.TryGetValue(post, out native))
             {
                 if (!war || post.faction != FactionName.gangsters_one) return;
-                original = post.agentCapacity;
-                capacities.Add(post, original);
+                native = post.agentCapacity;
+                capacities.Add(post, native);
             }
-            post.agentCapacity = DirectorRules.Capacity(original, war,
+            post.agentCapacity = DirectorRules.Capacity(native, war,
                 post.faction == FactionName.gangsters_one, capacityBonus);
         }
         private static bool Active(object instance)
@@ -638,50 +638,49 @@ namespace ScavlandGunnerDirector
                 return;
             // At most four agents are examined per poll.
             int remaining = 4;
-            Vector2 position;
-            foreach (AIAgent any in manager.Agents)
+            foreach (AIAgent agent in manager.Agents)
             {
-                if (any == null || any.IsDead || any.SpawnedAgent == null ||
-                    checkedOnline.Contains(any) || any.Squad == null ||
-                    any.Squad.IsQuestControlled || any.Squad.IsBoundToTask)
+                if (agent == null || agent.IsDead || agent.SpawnedAgent == null ||
+                    checkedOnline.Contains(agent) || agent.Squad == null ||
+                    agent.Squad.IsQuestControlled || agent.Squad.IsBoundToTask)
                     continue;
                 // Agents with a target are skipped and left unmarked, so they are examined on a
                 // later poll.
-                if (any.SpawnedAgent.TargetHandler != null && any.SpawnedAgent.TargetHandler.HasTarget)
+                if (agent.SpawnedAgent.TargetHandler != null && agent.SpawnedAgent.TargetHandler.HasTarget)
                     continue;
                 // The counter is decremented before the check, so four agents are examined and the
                 // fifth ends the loop.
                 if (--remaining < 0) break;
                 // Marked before the test, so an agent that cannot be moved is not tried again.
-                checkedOnline.Add(any);
-                position = any.SpawnedAgent.transform.position;
-                PopulateGrid(any);
+                checkedOnline.Add(agent);
+                Vector2 position = agent.SpawnedAgent.transform.position;
+                PopulateGrid(agent);
                 // Only overlaps closer than 0.2 m are repaired. The player spawn exclusion is not
                 // applied, since these agents already exist.
-                if (spawnGrid.Free(position.x, position.y, 0.2f) || !PlanSlots(NearbyPost(position), position, 1, false, any))
+                if (spawnGrid.Free(position.x, position.y, 0.2f) || !PlanSlots(NearbyPost(position), position, 1, false, agent))
                     continue;
-                any.Teleport(plannedSpawns.Dequeue());
+                agent.Teleport(plannedSpawns.Dequeue());
                 spreadCount += 1;
             }
         }
         private void LogMobility()
         {
             if (manager == null) return;
-            int g = 0, r = 0, h = 0, i = 0, o = 0, n = 0;
-            foreach (AISquad any in manager.Squads)
+            int guard = 0, rest = 0, hunt = 0, investigate = 0, other = 0, idle = 0;
+            foreach (AISquad squad in manager.Squads)
             {
-                if (any == null || any.IsDead) continue;
-                if (any.CurrentOrder == null) n++;
-                else if (any.CurrentOrder is AISquadOrderGuardOutpost) g++;
-                else if (any.CurrentOrder is AISquadOrderRestAtOutpost) r++;
-                else if (any.CurrentOrder is AISquadOrderHunt) h++;
-                else if (any.CurrentOrder is AISquadOrderInvestigatePOI) i++;
-                else o++;
+                if (squad == null || squad.IsDead) continue;
+                if (squad.CurrentOrder == null) idle++;
+                else if (squad.CurrentOrder is AISquadOrderGuardOutpost) guard++;
+                else if (squad.CurrentOrder is AISquadOrderRestAtOutpost) rest++;
+                else if (squad.CurrentOrder is AISquadOrderHunt) hunt++;
+                else if (squad.CurrentOrder is AISquadOrderInvestigatePOI) investigate++;
+                else other++;
             }
             Logger.LogInfo("Gunner mobility: spaced=" + spreadCount + "; deferred=" +
-                deferredCount + "; extra formation slots=" + formationCount + "; guard=" + g +
-                "; rest=" + r + "; hunt=" + h + "; investigate=" + i + "; other=" + o +
-                "; idle=" + n);
+                deferredCount + "; extra formation slots=" + formationCount + "; guard=" + guard +
+                "; rest=" + rest + "; hunt=" + hunt + "; investigate=" + investigate + "; other=" + other +
+                "; idle=" + idle);
         }
         private void BindMobility()
         {
@@ -733,13 +732,13 @@ namespace ScavlandGunnerDirector
             spawnGrid.Clear();
             OverworldAIDirectorSystem director = AIDirectorSystem<OverworldAIDirectorSystem>.Instance;
             if (director == null) return;
-            foreach (AIAgent any in director.Agents)
-                if (any != null && !any.IsDead && !ReferenceEquals(any, ignore))
+            foreach (AIAgent agent in director.Agents)
+                if (agent != null && !agent.IsDead && !ReferenceEquals(agent, ignore))
                 {
                     // Online agents use their transform, offline ones their stored position.
-                    Vector2 position = any.SpawnedAgent != null ?
-                        (Vector2)any.SpawnedAgent.transform.position : any.Position;
-                    spawnGrid.Add(position.x, position.y, any);
+                    Vector2 position = agent.SpawnedAgent != null ?
+                        (Vector2)agent.SpawnedAgent.transform.position : agent.Position;
+                    spawnGrid.Add(position.x, position.y, agent);
                 }
             GameManager game = TrueSingleton<GameManager>.Instance;
             if (game != null && game.playerController != null)
@@ -906,8 +905,7 @@ namespace ScavlandGunnerDirector
                 // reports false, so the agent stays offline for now.
                 var source = new AwaitableCompletionSource<bool>();
                 __result = source.Awaitable;
-                bool stay = false;
-                source.SetResult(stay);
+                source.SetResult(false);
                 Live.deferredCount += 1;
                 return false;
             }
