@@ -14,13 +14,13 @@ static class RegenPatch
     static MethodBase TargetMethod() => AccessTools.DeclaredMethod(Iterator, "MoveNext");
     static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
     {
-        var value = AccessTools.Field(typeof(Status), "valueIncrease");
+        var valueIncrease = AccessTools.Field(typeof(Status), "valueIncrease");
         var outer = AccessTools.Field(Iterator, "<>4__this");
         var count = 0;
         foreach (var item in instructions)
         {
             yield return item;
-            if (item.opcode != OpCodes.Ldfld || !Equals(item.operand, value)) continue;
+            if (item.opcode != OpCodes.Ldfld || !Equals(item.operand, valueIncrease)) continue;
             count++;
             // After each valueIncrease read, this pushes the stamina component captured by the
             // iterator and calls Plugin.Regen with the read value and that component. Its result
@@ -201,15 +201,15 @@ internal static class StarterLoadout
             }
             primary = NewWeapon(primaryAsset, EquipmentSlotType.MainGun);
             secondary = NewWeapon(secondaryAsset, EquipmentSlotType.SideArm);
-            var native2 = new List<PlayerStarterItems>();
+            var starterGear = new List<PlayerStarterItems>();
             // Null entries, native guns and anything equipped in MainGun or SideArm are dropped,
             // so the starter pair are the only claimants for those slots.
-            foreach (var n in native) if (n != null && !(n.itemSO is GunItemSO) && (!n.itemEquiped || (n.slotType != EquipmentSlotType.MainGun && n.slotType != EquipmentSlotType.SideArm))) native2.Add(n);
-            native2.Add(primary);
-            native2.Add(secondary);
-            native2 = StarterSupplies.Replace(
-                native2,
-                entry => entry.itemSO == null ? (string)null : entry.itemSO.guid,
+            foreach (var item in native) if (item != null && !(item.itemSO is GunItemSO) && (!item.itemEquiped || (item.slotType != EquipmentSlotType.MainGun && item.slotType != EquipmentSlotType.SideArm))) starterGear.Add(item);
+            starterGear.Add(primary);
+            starterGear.Add(secondary);
+            starterGear = StarterSupplies.Replace(
+                starterGear,
+                entry => entry.itemSO == null ? null : entry.itemSO.guid,
                 supply =>
                 {
                 var supplyEntry = ScriptableObject.CreateInstance<PlayerStarterItems>();
@@ -217,19 +217,19 @@ internal static class StarterLoadout
                 supplyEntry.itemSO = supplyAssets[supply.Id]; supplyEntry.itemCount = supply.Count;
                 supplyEntry.itemEquiped = false; supplyEntry.slotType = EquipmentSlotType.None;
                 supplyEntry.itemDurability = 100; return supplyEntry; });
-            inventory.PlayerStarterGear(native2.ToArray());
+            inventory.PlayerStarterGear(starterGear.ToArray());
             given = true;
-            var gunOne = Equipped(inventory, EquipmentSlotType.MainGun, StarterLoadout.Primary);
-            var gunTwo = Equipped(inventory, EquipmentSlotType.SideArm, StarterLoadout.Secondary);
-            Fit(gunOne, primaryParts); Fit(gunTwo, secondaryParts);
-            CheckParts(gunOne, StarterLoadout.PrimaryParts); CheckParts(gunTwo, StarterLoadout.SecondaryParts);
+            var primaryGun = Equipped(inventory, EquipmentSlotType.MainGun, StarterLoadout.Primary);
+            var secondaryGun = Equipped(inventory, EquipmentSlotType.SideArm, StarterLoadout.Secondary);
+            Fit(primaryGun, primaryParts); Fit(secondaryGun, secondaryParts);
+            CheckParts(primaryGun, StarterLoadout.PrimaryParts); CheckParts(secondaryGun, StarterLoadout.SecondaryParts);
             CheckSupplies(inventory, supplyAssets);
             // This is set only after the slots, parts and quantities have all been checked, so
             // StarterApplied implies verified gear.
             Plugin.Selection.MarkStarterApplied();
             // This message is fixed text and reads neither Requested nor the parts arrays.
             // Changing those lists means changing this text by hand.
-            Plugin.Live.Logger.LogInfo("GangLand starter equipped: MainGun=Bahadir 920, 8 requested parts, FMJ " + gunOne.AmmoCount + "/" + gunOne.AmmoCapacity + "; SideArm=PM Nikolay PB, 2 requested parts, FMJ " + gunTwo.AmmoCount + "/" + gunTwo.AmmoCapacity + "; condition=100%; bag: 250 FMJ + 250 AP pistol ammo, 5 AI-2 Medkits, 5 IFAK Medkits, 5 Stimpacks, 5 Bandages, 5 Gun Cleaning Rods (verified).");
+            Plugin.Live.Logger.LogInfo("GangLand starter equipped: MainGun=Bahadir 920, 8 requested parts, FMJ " + primaryGun.AmmoCount + "/" + primaryGun.AmmoCapacity + "; SideArm=PM Nikolay PB, 2 requested parts, FMJ " + secondaryGun.AmmoCount + "/" + secondaryGun.AmmoCapacity + "; condition=100%; bag: 250 FMJ + 250 AP pistol ammo, 5 AI-2 Medkits, 5 IFAK Medkits, 5 Stimpacks, 5 Bandages, 5 Gun Cleaning Rods (verified).");
         }
         catch (Exception e)
         {
@@ -347,10 +347,10 @@ internal static class StarterSupplies
         new StarterSupply("bbae58c5d57e02b4085400ee7ce2e613", "IFAK Medkit", 5, StarterSupplyKind.Medical),
         new StarterSupply("fa07822b8e7ffb146a5f8050689049ff", "Gun Cleaning Rod", 5, StarterSupplyKind.Repair)
     };
-    internal static System.Collections.Generic.List<T> Replace<T>(System.Collections.Generic.IEnumerable<T> native, Func<T, string> itemId, Func<StarterSupply, T> create)
+    internal static List<T> Replace<T>(IEnumerable<T> native, Func<T, string> itemId, Func<StarterSupply, T> create)
     {
-        var result = new System.Collections.Generic.List<T>();
-        var requested = new System.Collections.Generic.HashSet<string>();
+        var result = new List<T>();
+        var requested = new HashSet<string>();
         foreach (var supply in Requested) requested.Add(supply.Id);
         // Native entries for requested items are removed rather than topped up. Each requested
         // item therefore ends at exactly its Count, for example 250 FMJ rounds whatever the native
