@@ -765,7 +765,7 @@ namespace ScavlandGunnerDirector
         {
             position = requested;
             if (!spawnGrid.Free(requested.x, requested.y, separation)) return false;
-            var nearest = AstarPath.active.GetNearest(requested, Pathfinding.NearestNodeConstraint.Walkable);
+            var nearest = AstarPath.active.GetNearest(requested, Pathfinding.NNConstraint.Walkable);
             // The snapped node must share area, graph and tag with the origin's node, so the slot
             // is on ground connected to the native spawn.
             if (nearest.node == null || !nearest.node.Walkable || nearest.node.Area != originNode.Area ||
@@ -812,7 +812,7 @@ namespace ScavlandGunnerDirector
             plannedSpawns.Clear();
             if (AstarPath.active == null || AIDirectorSystem<OverworldAIDirectorSystem>.Instance == null)
                 return false;
-            var node = AstarPath.active.GetNearest(origin, Pathfinding.NearestNodeConstraint.Walkable);
+            var node = AstarPath.active.GetNearest(origin, Pathfinding.NNConstraint.Walkable);
             // 4 is 2 squared: the native position must lie within 2 m of walkable ground, or no
             // plan is made.
             if (node.node == null || !node.node.Walkable || ((Vector2)node.position - origin).sqrMagnitude > 4f)

@@ -438,7 +438,7 @@ namespace __Scripts.Script_Managers.AI
 
 namespace Pathfinding
 {
-    public enum NearestNodeConstraint { None, Walkable }
+    public enum NNConstraint { None, Walkable }
 
     public class GraphNode
     {
@@ -494,13 +494,13 @@ public class AstarPath : MonoBehaviour
     }
 
     /// <summary>The nearest node that meets the constraint, and the closest point on it.</summary>
-    public NNInfo GetNearest(Vector3 position, NearestNodeConstraint constraint)
+    public NNInfo GetNearest(Vector3 position, NNConstraint constraint)
     {
         NNInfo best = new NNInfo();
         float bestDistance = float.PositiveInfinity;
         foreach (GraphNode node in nodes)
         {
-            if (constraint == NearestNodeConstraint.Walkable && !node.Walkable) continue;
+            if (constraint == NNConstraint.Walkable && !node.Walkable) continue;
             Vector2 point = new Vector2(Math.Clamp(position.x, node.min.x, node.min.x + 1f), Math.Clamp(position.y, node.min.y, node.min.y + 1f));
             float distance = (point - (Vector2)position).sqrMagnitude;
             if (distance < bestDistance) { bestDistance = distance; best = new NNInfo { node = node, position = point }; }
