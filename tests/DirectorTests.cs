@@ -19,7 +19,7 @@ namespace Tests
         private static float Distance(Vector2 a, Vector2 b) => (float)System.Math.Sqrt((a - b).sqrMagnitude);
 
         [Fact]
-        public void D2_DefaultModeLeavesTheGameNative()
+        public void DefaultModeLeavesTheGameNative()
         {
             using World world = new World();
             world.Frames(4);
@@ -31,7 +31,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D3_WarWritesSettingsIntoTheGunnerManagerOnly_WithoutCompounding()
+        public void WarWritesSettingsIntoTheGunnerManagerOnly_WithoutCompounding()
         {
             using World world = new World(World.War + "[Squads]\nMinimum = 25\nMaximum = 12\n");
             // Written on the manager's Awake, before any frame.
@@ -49,7 +49,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D4_OutpostCapacityBonusOnceWhileGunnerOwned()
+        public void OutpostCapacityBonusOnceWhileGunnerOwned()
         {
             using World world = new World(World.War);
             world.Frames(6);
@@ -67,7 +67,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D5_GuardDemandOfGunnerOutposts()
+        public void GuardDemandOfGunnerOutposts()
         {
             using World world = new World(World.War + "[Bases]\nGuardSharePercent = 50\nExtraGuards = 4\n");
             world.Frames(2);
@@ -80,7 +80,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D6_AtMostGroupsPerCheckReinforcementsPerUpdate()
+        public void AtMostGroupsPerCheckReinforcementsPerUpdate()
         {
             using World world = new World(World.War);
             world.Frames(1);
@@ -91,7 +91,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D7_GunnerCampaignsRunFasterWithWarLimits()
+        public void GunnerCampaignsRunFasterWithWarLimits()
         {
             using World world = new World(World.War);
             world.Frames(2);
@@ -108,7 +108,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D7_CampaignLimitsAndGunnerOnlySpacing()
+        public void CampaignLimitsAndGunnerOnlySpacing()
         {
             using World world = new World(World.War + "[Campaign]\nMaximumOwnedOutposts = 1\n");
             world.Frames(2);
@@ -125,7 +125,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D8_ReinforcementsSpacedOnFreeConnectedGround_OrDeferred()
+        public void ReinforcementsSpacedOnFreeConnectedGround_OrDeferred()
         {
             using World world = new World(World.War);
             world.Game.LoadNewGame();
@@ -146,7 +146,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D9_OnlineAgentsAreSpacedOrKeptOffline()
+        public void OnlineAgentsAreSpacedOrKeptOffline()
         {
             using World world = new World();
             world.Game.LoadNewGame();
@@ -173,7 +173,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D9_ExistingOverlapsRepairedFourAPoll()
+        public void ExistingOverlapsRepairedFourAPoll()
         {
             using World world = new World();
             world.Gunners.minMaxSquadCapacity = new Vector2Int(6, 6);
@@ -187,7 +187,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D10_FullGunnerFormationGetsAnExtraPoint()
+        public void FullGunnerFormationGetsAnExtraPoint()
         {
             using World world = new World(World.War + "[Squads]\nMinimum = 6\nMaximum = 6\n");
             world.Game.LoadNewGame();
@@ -202,7 +202,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D11_RoamingRestChanceStopDurationAndCadence()
+        public void RoamingRestChanceStopDurationAndCadence()
         {
             using World world = new World(World.War +
                 "[Bases]\nGuardSharePercent = 10\nExtraGuards = 0\n[Roaming]\nRestChancePercent = 100\nOrderCheckSeconds = 4\n");
@@ -219,7 +219,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D12_EditedSettingsPickedUpWithinHalfASecond()
+        public void EditedSettingsPickedUpWithinHalfASecond()
         {
             using World world = new World();
             world.Frames(1);
@@ -234,7 +234,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D13_StatusEveryFifteenSecondsOfGameplay_ErrorsAreWarnings()
+        public void StatusEveryFifteenSecondsOfGameplay_ErrorsAreWarnings()
         {
             using World world = new World(World.War);
             world.Frames(2);
@@ -253,7 +253,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D14_FailureAndUnloadRestoreNativeAndRemoveEveryPatch()
+        public void FailureAndUnloadRestoreNativeAndRemoveEveryPatch()
         {
             using (World world = new World(World.War))
             {

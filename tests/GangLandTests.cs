@@ -39,7 +39,7 @@ namespace Tests
         }
 
         [Fact]
-        public void G1_ChoiceOutsideGameplayMakesTheNextNewGameAGangLandRun()
+        public void ChoiceOutsideGameplayMakesTheNextNewGameAGangLandRun()
         {
             using World world = new World();
             NewGame(world, false);
@@ -54,7 +54,7 @@ namespace Tests
         }
 
         [Fact]
-        public void G2_StarterLoadoutInAFreshGangLandRun_NativeGearOtherwise()
+        public void StarterLoadoutInAFreshGangLandRun_NativeGearOtherwise()
         {
             using World world = new World();
             NewGame(world, true);
@@ -76,7 +76,7 @@ namespace Tests
         }
 
         [Fact]
-        public void G2_MissingAssetGivesTheNativeGearAndAnError()
+        public void MissingAssetGivesTheNativeGearAndAnError()
         {
             using World world = new World();
             TrueSingleton<DatabaseManager>.Instance.ItemDatabase.Items.Remove(StarterLoadout.SecondaryParts[1]);
@@ -87,7 +87,7 @@ namespace Tests
         }
 
         [Fact]
-        public void G2_FailureAfterTheStarterIsGivenAddsNoNativeGearOnTop()
+        public void FailureAfterTheStarterIsGivenAddsNoNativeGearOnTop()
         {
             using World world = new World();
             // The primary gun keeps only its muzzle mount, so fitting fails once the gear is given.
@@ -99,7 +99,7 @@ namespace Tests
         }
 
         [Fact]
-        public void G3_StartingMoney30000InAFreshGangLandRun_10000Otherwise()
+        public void StartingMoney30000InAFreshGangLandRun_10000Otherwise()
         {
             using World world = new World();
             NewGame(world, true);
@@ -111,7 +111,7 @@ namespace Tests
         }
 
         [Fact]
-        public void G4_MarkerBringsTheRulesBackOnLoad_OnlyForItsRun()
+        public void MarkerBringsTheRulesBackOnLoad_OnlyForItsRun()
         {
             using World world = new World();
             NewGame(world, true);
@@ -129,7 +129,7 @@ namespace Tests
         }
 
         [Fact]
-        public void G5_RulesHoldForThePlayerInAGangLandRunOnly()
+        public void RulesHoldForThePlayerInAGangLandRunOnly()
         {
             using World world = new World();
             GameObject other = new GameObject("Scavenger");

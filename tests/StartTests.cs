@@ -9,7 +9,7 @@ namespace Tests
     public class StartTests
     {
         [Fact]
-        public void D1_RefusesOtherBuilds_StartsBehindTheCheck()
+        public void RefusesOtherBuilds_StartsBehindTheCheck()
         {
             // The example, the README's start: on the stand-in build the plugin refuses and patches nothing.
             BuildCheck.Patch(false);
