@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection.Emit;
-using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Logging;
 using Backend.SaveSystem;
 using HarmonyLib;
-using Pathfinding;
 using UnityEngine;
 using static ScavlandGangLand.RuntimeWindow;
 

@@ -1,4 +1,3 @@
-using System;
 using UnityEngine;
 using __Scripts;
 using __Scripts.AI.Habitats;

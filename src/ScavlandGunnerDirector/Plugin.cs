@@ -10,7 +10,6 @@ using BepInEx.Configuration;
 using BepInEx.Unity.Mono;
 using HarmonyLib;
 using UnityEngine;
-using ScavlandGangLand;
 using __Scripts;
 using __Scripts.AI;
 using __Scripts.AI.Habitats;

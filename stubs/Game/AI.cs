@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
-using __Scripts;
 using __Scripts.AI;
 using __Scripts.AI.Habitats;
 using __Scripts.Systems;
